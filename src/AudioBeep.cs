@@ -420,14 +420,16 @@ namespace USBCheck2012
 			if(bw!=null)
 				bw.Close();
 
-			Marshal.FreeHGlobal(WaveHandlePtr);
-
 			if (WaveOutHandle != IntPtr.Zero)
 			{
 				waveOutReset(WaveOutHandle);
 				waveOutUnprepareHeader(WaveOutHandle, WaveHandlePtr, (uint)Marshal.SizeOf(typeof(WAVEHDR)));
 				waveOutClose(WaveOutHandle);
 			}
+
+			// The header is freed once, after the device is done with it.
+			Marshal.FreeHGlobal(WaveHandlePtr);
+			WaveHandlePtr = IntPtr.Zero;
 		}
 
 		/// <summary>

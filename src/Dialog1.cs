@@ -221,9 +221,12 @@ namespace USBCheck2012
 			string name = System.Net.Dns.GetHostName();             // ローカルホスト名を取得
 			System.Net.IPHostEntry e = System.Net.Dns.GetHostEntry( name );  // IPHostEntryオブジェクト
             // A host can have several matching addresses, and each one sends its own request.
-            // Addresses that match no prefix send nothing.
+            // With V_network_url set, every address sends it there; else addresses that match no
+            // prefix send nothing.
             foreach (System.Net.IPAddress local in e.AddressList) {
-                if (Regex.IsMatch(local.ToString(), @"172\.29\.116\.")) {
+                if (!String.IsNullOrEmpty(Settings.Instance.V_network_url)) {
+                    new System.Net.WebClient().OpenRead(Settings.Instance.V_network_url + "?usb&ip=" + local.ToString() );
+                } else if (Regex.IsMatch(local.ToString(), @"172\.29\.116\.")) {
                     System.Net.WebClient wcA = new System.Net.WebClient();
                     // The returned stream is never read. The request itself is the notification,
                     // and network errors propagate as WebException.
