@@ -9,7 +9,6 @@ namespace USBCheck2012
 	public enum MMRESULT : uint
 	{
 		MMSYSERR_NOERROR = 0,
-		MMSYSERR_ERROR = 1,
 		MMSYSERR_BADDEVICEID = 2,
 	}
 

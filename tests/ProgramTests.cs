@@ -11,11 +11,10 @@ namespace USBCheck2012.Tests
 	public class ProgramTests : IDisposable
 	{
 		readonly Stubs stubs = new Stubs();
-		static readonly string SettingFile = AppDomain.CurrentDomain.BaseDirectory + "\\WBuzzer.config.xml";
 
 		public void Dispose()
 		{
-			File.Delete(SettingFile);
+			File.Delete(SettingsTests.SettingFile);
 			Settings.Instance = new Settings();
 			stubs.Dispose();
 		}

@@ -10,7 +10,7 @@ namespace USBCheck2012.Tests
 	public class SettingsTests : IDisposable
 	{
 		// Where Settings keeps its file: beside the program, under Mono with MONO_IOMAP=all.
-		static readonly string SettingFile = AppDomain.CurrentDomain.BaseDirectory + "\\WBuzzer.config.xml";
+		internal static readonly string SettingFile = AppDomain.CurrentDomain.BaseDirectory + "\\WBuzzer.config.xml";
 
 		public SettingsTests()
 		{
