@@ -333,15 +333,16 @@ namespace USBCheck2012
 			cSign = br.ReadChars(4);
 
             //check there is 'fact' chunk in 44 byte standard wav file
-			if (cSign.ToString() == "fact")
+			if (new string(cSign) == "fact")
 			{
-				br.ReadBytes(4);
-				br.ReadBytes(1);
-				br.ReadBytes(4);
+				// Its size, its data, then the id of the chunk after it.
+				br.ReadBytes(br.ReadInt32());
+				cSign = br.ReadChars(4);
 			}
 
-			if (cSign.ToString() == "data")
-			{ ;}
+			// The data chunk's size is read past, so that only its samples are played.
+			if (new string(cSign) == "data")
+			{ br.ReadInt32();}
 
 			// Sized to hold 256 seconds of audio, e.g. 44100 * (4 * 256) = 45,158,400 bytes for
 			// 16-bit stereo, so a single ReadBytes usually takes the whole rest of the stream and
@@ -366,11 +367,16 @@ namespace USBCheck2012
 			if (WaveOutHandle != IntPtr.Zero)
 			{
 				// Any previous handle is reset and closed before reopening, so only one device
-				// handle is held at a time.
+				// handle is held at a time. The stop flag keeps the Done callbacks of the reset
+				// from queuing the new stream on it.
+				stopflag = 1;
 				MMRESULT res = waveOutReset(WaveOutHandle);
+				res = waveOutUnprepareHeader(WaveOutHandle, WaveHandlePtr, (uint)Marshal.SizeOf(typeof(WAVEHDR)));
 				res = waveOutClose(WaveOutHandle);
 				this.WaveOutHandle = IntPtr.Zero;
 			}
+			// The stop flag of a closed device stays set until a new one opens.
+			stopflag = 0;
 
             // 发送波形数据回调设备 -> WAVE DATA SEND BACK
 			m_BufferProc = new WaveOutProc(WaveOutProcCallback);
@@ -396,13 +402,13 @@ namespace USBCheck2012
 			if (WaveOutHandle != IntPtr.Zero)
 			{
 				// The flag is set before reset so that the Done callbacks raised by waveOutReset
-				// do not queue more data.
+				// do not queue more data; it stays set, as they may come after the close.
 				stopflag = 1;//stop flag!
 				MMRESULT mr = waveOutPause(WaveOutHandle);
                 mr = waveOutReset(WaveOutHandle);
+                mr = waveOutUnprepareHeader(WaveOutHandle, WaveHandlePtr, (uint)Marshal.SizeOf(typeof(WAVEHDR)));
                 mr = waveOutClose(WaveOutHandle);
 				WaveOutHandle = IntPtr.Zero;
-				stopflag = 0;
 			}
 		}
 
@@ -422,12 +428,15 @@ namespace USBCheck2012
 
 			if (WaveOutHandle != IntPtr.Zero)
 			{
+				stopflag = 1;
 				waveOutReset(WaveOutHandle);
 				waveOutUnprepareHeader(WaveOutHandle, WaveHandlePtr, (uint)Marshal.SizeOf(typeof(WAVEHDR)));
 				waveOutClose(WaveOutHandle);
 			}
 
-			// The header is freed once, after the device is done with it.
+			// The wave data and the header are freed once, after the device is done with them.
+			if (WaveHandlePtr != IntPtr.Zero)
+				Marshal.FreeCoTaskMem(((WAVEHDR)Marshal.PtrToStructure(WaveHandlePtr, typeof(WAVEHDR))).lpData);
 			Marshal.FreeHGlobal(WaveHandlePtr);
 			WaveHandlePtr = IntPtr.Zero;
 		}
@@ -439,6 +448,14 @@ namespace USBCheck2012
 		{
 			WAVEHDR wh = new WAVEHDR();
 			IntPtr res = new IntPtr();
+			// The wave data and the header of an earlier sound, whose device is closed by now,
+			// are freed before new ones take their place.
+			if (WaveHandlePtr != IntPtr.Zero)
+			{
+				Marshal.FreeCoTaskMem(((WAVEHDR)Marshal.PtrToStructure(WaveHandlePtr, typeof(WAVEHDR))).lpData);
+				Marshal.FreeHGlobal(WaveHandlePtr);
+				WaveHandlePtr = IntPtr.Zero;
+			}
 			// The header lives in unmanaged memory because the driver keeps its pointer after this
 			// returns.
 			res = Marshal.AllocHGlobal(Marshal.SizeOf(wh));

@@ -52,7 +52,7 @@ namespace USBCheck2012.Tests
 
 			dialog.Invoke(new Action(dialog.Close));
 			Assert.True(main.Join(10000));
-			Assert.EndsWith("winmm: waveOutReset device=0\nwinmm: waveOutClose device=0 volume=0x7FFF7FFF\n", Stubs.Read(stubs.WinmmLog));
+			Assert.EndsWith("winmm: waveOutReset device=0\nwinmm: waveOutUnprepareHeader -> 0\nwinmm: waveOutClose device=0 volume=0x7FFF7FFF\n", Stubs.Read(stubs.WinmmLog));
 		}
 	}
 }

@@ -30,8 +30,7 @@ namespace USBCheck2012.Tests
 			string log = Stubs.Read(stubs.WinmmLog);
 			Assert.Contains("waveOutOpen device=0 name=\"Speakers (Stub Audio)\" format=1 channels=2 rate=44100 bits=16 align=4", log);
 			Assert.Contains("waveOutSetVolume device=0 volume=0x7FFF7FFF", log);
-			// OpenDevice leaves the data chunk's size, one frame's worth, at the head of what is played.
-			short[] left = Stubs.Samples(stubs.WinmmWav).Skip(2).Where((s, i) => i % 2 == 0).ToArray();
+			short[] left = Stubs.Samples(stubs.WinmmWav).Where((s, i) => i % 2 == 0).ToArray();
 			Assert.Equal(44100 * 600 / 1000, left.Length);
 			int cycle = 44100 * 300 / 1000;
 			for (int i = 0; i < left.Length; i++)
@@ -57,7 +56,7 @@ namespace USBCheck2012.Tests
 			Dialog1.BeepBeep2(FirstDevice(), 80, 1, wav);
 
 			Assert.Contains("channels=1 rate=22050 bits=16 align=2", Stubs.Read(stubs.WinmmLog));
-			Assert.Equal(samples, Stubs.Samples(stubs.WinmmWav).Skip(2));
+			Assert.Equal(samples, Stubs.Samples(stubs.WinmmWav));
 		}
 
 		[Fact]
@@ -82,7 +81,24 @@ namespace USBCheck2012.Tests
 
 			string[] log = Stubs.Read(stubs.WinmmLog).Split('\n');
 			Assert.Equal(3, log.Count(l => l.StartsWith("winmm: waveOutWrite")));
-			Assert.Equal(3, log.Where((l, i) => l == "winmm: waveOutReset device=0" && log[i + 1].StartsWith("winmm: waveOutClose")).Count());
+			Assert.Equal(3, log.Where((l, i) => l == "winmm: waveOutReset device=0" && log[i + 1] == "winmm: waveOutUnprepareHeader -> 0" && log[i + 2].StartsWith("winmm: waveOutClose")).Count());
+		}
+
+		[Fact]
+		public void ASecondSoundWhileTheFirstPlaysGoesWholeToItsDeviceAndCloseFileEndsIt()
+		{
+			Settings.Instance = new Settings { Len = 30, Cyc = 3 };
+			var ab = new AudioBeep();
+			ab.PlaySoundBeep(1, 50);
+			// The first device's reset hands its buffer back while the second sound is being opened.
+			ab.PlaySoundBeep(0, 50);
+			// And the second's, with the stream already closed.
+			ab.CloseFile();
+
+			string log = Stubs.Read(stubs.WinmmLog);
+			Assert.Single(log.Split('\n'), l => l.StartsWith("winmm: waveOutWrite device=1"));
+			Assert.Contains("winmm: waveOutWrite device=0 bytes=" + 44100 * 3 * 4 + "\n", log);
+			Assert.EndsWith("winmm: waveOutReset device=0\nwinmm: waveOutUnprepareHeader -> 0\nwinmm: waveOutClose device=0 volume=0x7FFF7FFF\n", log);
 		}
 
 		[Fact]
