@@ -76,8 +76,9 @@ namespace USBCheck2012
          {
 			uint ret = IsInpOutDriverOpen_x64();
 		    // Native calls are bound when first invoked, so a missing inpoutx64.dll surfaces as
-		    // DllNotFoundException from this call and the beep is silently skipped.
-		    if (ret >= 0) {
+		    // DllNotFoundException from this call and the beep is silently skipped. A driver that
+		    // is not open returns 0, which skips it too.
+		    if (ret > 0) {
 		            x64_Beep_Start(Frequency);
 		            // The tone sounds for two thirds of Duration, then there is silence for the
 		            // rest. With Duration 300, that is 200 ms on and 100 ms off, blocking the
@@ -119,7 +120,7 @@ namespace USBCheck2012
 		 	try
          {
 			uint ret = IsInpOutDriverOpen_x86();
-		    if (ret >= 0) {
+		    if (ret > 0) {
 		            x86_Beep_Start(Frequency);
 		            System.Threading.Thread.Sleep(Duration * 2 / 3);
 		            x86_Beep_Stop();
@@ -225,18 +226,18 @@ namespace USBCheck2012
             // prefix send nothing.
             foreach (System.Net.IPAddress local in e.AddressList) {
                 if (!String.IsNullOrEmpty(Settings.Instance.V_network_url)) {
-                    new System.Net.WebClient().OpenRead(Settings.Instance.V_network_url + "?usb&ip=" + local.ToString() );
+                    new System.Net.WebClient().OpenRead(Settings.Instance.V_network_url + "?usb&ip=" + local.ToString() ).Close();
                 } else if (Regex.IsMatch(local.ToString(), @"172\.29\.116\.")) {
                     System.Net.WebClient wcA = new System.Net.WebClient();
-                    // The returned stream is never read. The request itself is the notification,
-                    // and network errors propagate as WebException.
-                    wcA.OpenRead("http://172.29.116.152/~guest/wbuzzer.cgi?usb&ip=" + local.ToString() );
+                    // The returned stream is closed unread, which frees its connection. The request
+                    // itself is the notification, and network errors propagate as WebException.
+                    wcA.OpenRead("http://172.29.116.152/~guest/wbuzzer.cgi?usb&ip=" + local.ToString() ).Close();
                 } else if (Regex.IsMatch(local.ToString(), @"172\.29\.117\.")) {
                     System.Net.WebClient wcA = new System.Net.WebClient();
-                    wcA.OpenRead("http://172.29.117.152/~guest/wbuzzer.cgi?usb&ip=" + local.ToString() );
+                    wcA.OpenRead("http://172.29.117.152/~guest/wbuzzer.cgi?usb&ip=" + local.ToString() ).Close();
                 } else if (Regex.IsMatch(local.ToString(), @"172\.29\.118\.")) {
                     System.Net.WebClient wcA = new System.Net.WebClient();
-                    wcA.OpenRead("http://172.29.118.152/~guest/wbuzzer.cgi?usb&ip=" + local.ToString() );
+                    wcA.OpenRead("http://172.29.118.152/~guest/wbuzzer.cgi?usb&ip=" + local.ToString() ).Close();
                 }
             }
 		}

@@ -16,7 +16,7 @@ namespace USBCheck2012.Tests
 			Settings.Instance = new Settings();
 		}
 
-		/// <summary>Answers 200 to each request on 127.0.0.1 and keeps its request line.</summary>
+		/// <summary>Answers 200, with a body, to each request on 127.0.0.1 and keeps its request line.</summary>
 		internal class Listener
 		{
 			readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -36,7 +36,7 @@ namespace USBCheck2012.Tests
 							while (reader.ReadLine() != "") { }
 							lock (Requests)
 								Requests.Add(line);
-							byte[] answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 0\r\n\r\n");
+							byte[] answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok");
 							client.GetStream().Write(answer, 0, answer.Length);
 						}
 				});
@@ -59,6 +59,16 @@ namespace USBCheck2012.Tests
 			IEnumerable<string> expected = Dns.GetHostEntry(Dns.GetHostName()).AddressList
 				.Select(a => "GET /~guest/wbuzzer.cgi?usb&ip=" + a + " HTTP/1.1");
 			Assert.Equal(expected.OrderBy(r => r), listener.Requests.OrderBy(r => r));
+		}
+
+		[Fact]
+		public void RepeatedAlertsDoNotRunOutOfConnections()
+		{
+			var listener = new Listener();
+			Settings.Instance = new Settings { V_network_url = listener.Url };
+			// An unclosed answer holds its connection, and only two to a server are allowed.
+			Assert.True(Task.Run(() => { for (int i = 0; i < 3; i++) Dialog1.NetworkBeep(); }).Wait(10000));
+			listener.Stop();
 		}
 
 		[Fact]
