@@ -125,8 +125,10 @@ namespace USBCheck2012
                 settingFile,
                 new UTF8Encoding(false));
                 XmlSerializer xs = new XmlSerializer(typeof(Settings));
-            Settings loadContainer = (Settings)xs.Deserialize(sr);
-            sr.Close();
+            Settings loadContainer;
+            // The file is closed whether or not it deserializes.
+            try { loadContainer = (Settings)xs.Deserialize(sr); }
+            finally { sr.Close(); }
 
             // Instance is replaced only after deserialization succeeds, so a malformed file leaves
             // the previous settings in place.
@@ -157,8 +159,9 @@ namespace USBCheck2012
             // The binder limits what the file can construct to Settings. Any other type name in
             // the stream throws SerializationException.
             sf.Binder = new SettingsBinder();
-            Settings loadContainer = (Settings)sf.Deserialize(fs);
-            fs.Close();
+            Settings loadContainer;
+            try { loadContainer = (Settings)sf.Deserialize(fs); }
+            finally { fs.Close(); }
 
             Instance = loadContainer;
 
@@ -189,14 +192,14 @@ namespace USBCheck2012
             // and the MemoryStream constructor throws before Instance changes.
             byte[] bs = (byte[])rk.GetValue("");
 
+            //レジストリのキーを閉じる
+            rk.Close();
+
             //BinaryFormatterでデシリアライズ
             System.IO.MemoryStream ms =
                 new System.IO.MemoryStream(bs, false);
             Instance = (Settings)bf.Deserialize(ms);
             ms.Close();
-
-            //レジストリのキーを閉じる
-            rk.Close();
 
         }
         public static void SaveToRegistry()
