@@ -174,45 +174,44 @@ namespace USBCheck2012
 		{
 			// Amplitude 1000 gives 1000 * 32768 / 1000 - 1 = 32767, the largest short, so
 			// Convert.ToInt16 never overflows within the 0-1000 range.
-			double d = Amplitude * Math.Pow(2, 15) / 1000 - 1;
+			double peak = Amplitude * Math.Pow(2, 15) / 1000 - 1;
 			// This is the phase step per sample at 44100 samples per second.
-			double d2 = 6.2831853071795862 * Frequency / 44100;
+			double phaseStep = 2 * Math.PI * Frequency / 44100;
 			// There are 44.1 frames per ms, so a Length of 100 ms gives 4410 frames.
-			int num  = (int)(441 * Length / 10);
-			int num2 = (int)(441 * Duration / 10);
-			int num22 =  (int)(441 * (Duration*2/3) / 10);
+			int frames = (int)(441 * Length / 10);
+			int cycleFrames = (int)(441 * Duration / 10);
+			int toneFrames = (int)(441 * (Duration*2/3) / 10);
 			// Each frame is two 16-bit samples, which makes 4 bytes.
-			int num3 = num * 4;
-			int[] numArray = new int[11];
-			numArray[0] = 1179011410;
-			numArray[1] = 36 + num3;
-			numArray[2] = 1163280727;
-			numArray[3] = 544501094;
-			numArray[4] = 16;
-			numArray[5] = 131073;
-			numArray[6] = 44100;
-			numArray[7] = 176400;
-			numArray[8] = 1048580;
-			numArray[9] = 1635017060;
-			numArray[10] = num3;
-			int[] numArray2 = numArray;
+			int dataBytes = frames * 4;
+			int[] header = new int[11];
+			header[0] = 1179011410;
+			header[1] = 36 + dataBytes;
+			header[2] = 1163280727;
+			header[3] = 544501094;
+			header[4] = 16;
+			header[5] = 131073;
+			header[6] = 44100;
+			header[7] = 176400;
+			header[8] = 1048580;
+			header[9] = 1635017060;
+			header[10] = dataBytes;
 			// The header is 11 ints, or 44 bytes, followed by the sample data.
-			ms = new MemoryStream(44 + num3);
+			ms = new MemoryStream(44 + dataBytes);
 			bw = new BinaryWriter(ms);
-			for (int i = 0; i < numArray2.Length; i++)
+			for (int i = 0; i < header.Length; i++)
 			{
-				bw.Write((int)numArray2[i]);
+				bw.Write(header[i]);
 			}
-			for (int j = 0; j < num; j++)
+			for (int j = 0; j < frames; j++)
 			{
-				short value = Convert.ToInt16((double)(d * Math.Sin(d2 * j)));
-				// Each cycle of num2 frames sounds for its first two thirds and is silent for the
-				// rest. For example, Duration 300 gives num2 = 13230 and num22 = 8820.
-				if(j%num2 > num22){value = Convert.ToInt16(0);}
-				bw.Write((short)value);
+				short value = Convert.ToInt16(peak * Math.Sin(phaseStep * j));
+				// Each cycle of cycleFrames frames sounds for its first two thirds and is silent for
+				// the rest. For example, Duration 300 gives cycleFrames = 13230 and toneFrames = 8820.
+				if(j%cycleFrames > toneFrames){value = 0;}
+				bw.Write(value);
 				// The same sample is written twice, once for the left channel and once for the
 				// right.
-				bw.Write((short)value);
+				bw.Write(value);
 			}
 			bw.Flush();
 			// The stream is rewound so that OpenDevice parses it from the first byte.
@@ -220,35 +219,34 @@ namespace USBCheck2012
 		}
 		public void CreateSignSignal(double Amplitude, double Frequency, double Duration)
 		{
-			double d = Amplitude * Math.Pow(2, 15) / 1000 - 1;
-			double d2 = 6.2831853071795862 * Frequency / 44100;
+			double peak = Amplitude * Math.Pow(2, 15) / 1000 - 1;
+			double phaseStep = 2 * Math.PI * Frequency / 44100;
 			// Only the tone part is generated, two thirds of Duration with no silent gap.
-			int num = (int)(441 * (Duration*2/3) / 10);
-			int num3 = num * 4;
-			int[] numArray = new int[11];
-			numArray[0] = 1179011410;
-			numArray[1] = 36 + num3;
-			numArray[2] = 1163280727;
-			numArray[3] = 544501094;
-			numArray[4] = 16;
-			numArray[5] = 131073;
-			numArray[6] = 44100;
-			numArray[7] = 176400;
-			numArray[8] = 1048580;
-			numArray[9] = 1635017060;
-			numArray[10] = num3;
-			int[] numArray2 = numArray;
-			ms = new MemoryStream(44 + num3);
+			int frames = (int)(441 * (Duration*2/3) / 10);
+			int dataBytes = frames * 4;
+			int[] header = new int[11];
+			header[0] = 1179011410;
+			header[1] = 36 + dataBytes;
+			header[2] = 1163280727;
+			header[3] = 544501094;
+			header[4] = 16;
+			header[5] = 131073;
+			header[6] = 44100;
+			header[7] = 176400;
+			header[8] = 1048580;
+			header[9] = 1635017060;
+			header[10] = dataBytes;
+			ms = new MemoryStream(44 + dataBytes);
 			bw = new BinaryWriter(ms);
-			for (int i = 0; i < numArray2.Length; i++)
+			for (int i = 0; i < header.Length; i++)
 			{
-				bw.Write((int)numArray2[i]);
+				bw.Write(header[i]);
 			}
-			for (int j = 0; j < num; j++)
+			for (int j = 0; j < frames; j++)
 			{
-				short num2 = Convert.ToInt16((double)(d * Math.Sin(d2 * j)));
-				bw.Write((short)num2);
-				bw.Write((short)num2);
+				short value = Convert.ToInt16(peak * Math.Sin(phaseStep * j));
+				bw.Write(value);
+				bw.Write(value);
 			}
 			bw.Flush();
 			ms.Seek(0L, SeekOrigin.Begin);
