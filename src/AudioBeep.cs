@@ -84,7 +84,7 @@ namespace USBCheck2012
 		/// <summary>
 		/// Starts equal to WAVE_MAPPER so the system picks the device until DeviceChange is called.
 		/// </summary>
-		uint deviceIndex = 0xFFFFFFFF;
+		uint deviceIndex = WAVE_MAPPER;
 
 		#region 构造函数析构函数
 		public AudioBeep()
@@ -302,7 +302,7 @@ namespace USBCheck2012
 			{ ;}
 
             //wav文件大小 -》to skip 4bytes value (riff_size) is for total size of wav file in chunk format (can be ignored)
-            byte[] MarkerObj = br.ReadBytes(4);
+            br.ReadBytes(4);
 
             //are there "WAVE" 4chars?	
 			cSign = br.ReadChars(4);
@@ -315,7 +315,7 @@ namespace USBCheck2012
 			{;}
 
             //read the actual wave(waveformatex specifies wave format) audio format and basic information
-			int cm = br.ReadInt32();
+			br.ReadInt32();
 
             // These reads move the reader forward, so the sample data starts wherever the format
             // and chunk reads leave it.
