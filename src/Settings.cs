@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Microsoft.Win32;
 using System.Windows.Forms;
-using System.Reflection;
 
 namespace USBCheck2012
 {
@@ -104,8 +103,7 @@ namespace USBCheck2012
         //----------------------------------------------------------------------
         public static string NowConfigVersion()
         {
-            string _nowconfigversion = "1.4";
-            return _nowconfigversion;
+            return "1.4";
         }
 		//上記で作成した設定値保存ファイルのバージョンアップする
 		public static void ConfigVersionChange()
@@ -138,13 +136,13 @@ namespace USBCheck2012
         {
             string settingFile = GetSettingPath();
 
-            StreamWriter sr = new StreamWriter(
+            StreamWriter sw = new StreamWriter(
                 settingFile,
                 false,
                 new UTF8Encoding(false));
                 XmlSerializer xs = new XmlSerializer(typeof(Settings));
-                xs.Serialize(sr, Instance);
-            sr.Close();
+                xs.Serialize(sw, Instance);
+            sw.Close();
         }
 
         public static void LoadFromBinaryFile()
@@ -168,12 +166,12 @@ namespace USBCheck2012
         }
         public static void SaveToBinaryFile()
         {
-            string seettingFile = GetSettingPath();
+            string settingFile = GetSettingPath();
 
             // FileMode.Create truncates an existing file. This is the same path the XML methods
             // use, so saving in one format overwrites the other.
             FileStream fs = new FileStream(
-                seettingFile,
+                settingFile,
                 FileMode.Create,
                 FileAccess.Write);
             BinaryFormatter sf = new BinaryFormatter();
@@ -227,8 +225,6 @@ namespace USBCheck2012
 
         private static string GetSettingPath()
         {
-            Assembly myAssembly = Assembly.GetEntryAssembly();
-
             // The file sits beside the executable, not in a per-user folder, so every user of that
             // install shares it.
             string path = AppDomain.CurrentDomain.BaseDirectory + "\\WBuzzer.config.xml";
