@@ -87,7 +87,7 @@ namespace USBCheck2012
 		            x64_Beep_Stop();
 		            System.Threading.Thread.Sleep(Duration / 3);
 		    }
-		}	catch ( System.DllNotFoundException drr) {}
+		}	catch ( System.DllNotFoundException ) {}
 		}
 		
 		public static void x64_Beep_Start(int freq)
@@ -126,7 +126,7 @@ namespace USBCheck2012
 		            x86_Beep_Stop();
 		            System.Threading.Thread.Sleep(Duration / 3);
 		    }
-		}	catch ( System.DllNotFoundException drr) {}
+		}	catch ( System.DllNotFoundException ) {}
 		}
 		
 		public static void x86_Beep_Start(int freq)
